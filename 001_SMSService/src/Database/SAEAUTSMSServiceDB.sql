@@ -1,11 +1,11 @@
 -- The service's database (Database\SAEAUTSMSServiceDB.mdb of the setup): the tables and columns that
 -- the service and the setup read and write. The build creates the database file from this script.
--- Timestamps are text, yyyy-MM-dd HH:mm:ss.
+-- Timestamps are text, yyyy-MM-dd HH:mm:ss. Like Jet, e-mail addresses compare without regard to case.
 CREATE TABLE UserAccountsTbl (
     ID INTEGER PRIMARY KEY,
     usName TEXT,
     usSurname TEXT,
-    usEmail TEXT
+    usEmail TEXT COLLATE NOCASE
 );
 INSERT INTO UserAccountsTbl (ID, usName, usSurname, usEmail) VALUES (1, 'Administrator', '', '');
 

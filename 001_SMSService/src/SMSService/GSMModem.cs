@@ -684,9 +684,8 @@ namespace SMSService
             modemSerialPort.PortName = comPort.PortName;
             modemSerialPort.BaudRate = comPort.BaudRate;
             modemSerialPort.DataBits = comPort.DataBits;
-            // These calls pass the port's current values into COMPort.
-            comPort.GetStopBits(modemSerialPort.StopBits);
-            comPort.GetParity(modemSerialPort.Parity);
+            modemSerialPort.StopBits = comPort.GetStopBits();
+            modemSerialPort.Parity = comPort.GetParity();
 
             try
             {

@@ -1,0 +1,10 @@
+namespace SMSService
+{
+    partial class Service1
+    {
+        private void InitializeComponent()
+        {
+            this.ServiceName = "SAEAUTSMSService";
+        }
+    }
+}
