@@ -202,9 +202,6 @@ namespace SMSService
 
             modemSerialPort.ReadTimeout = 5000;
             modemSerialPort.WriteTimeout = 3000;
-            // A threshold of 1 byte makes any incoming byte count as data. Reads are polled,
-            // though, and not event driven.
-            modemSerialPort.ReceivedBytesThreshold = 1;
             // DTR and RTS are raised because many modems stay silent until the host asserts them.
             modemSerialPort.DtrEnable = true;
             modemSerialPort.RtsEnable = true;
