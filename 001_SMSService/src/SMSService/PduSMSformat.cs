@@ -76,7 +76,7 @@ namespace SMSService
         {
             byte[] pdu = Enumerable.Range(0, SMSTextInPDUFormat.Length / 2).Select(i => Convert.ToByte(SMSTextInPDUFormat.Substring(i * 2, 2), 16)).ToArray();
             int position = pdu[0] + 1;
-            ServiceCenterAddress = (pdu[0] > 0) ? ReadNumber(pdu, 1, pdu[1], (pdu[0] - 1) * 2) : string.Empty;
+            ServiceCenterAddress = (pdu[0] > 0) ? ReadNumber(pdu, 2, pdu[1], (pdu[0] - 1) * 2) : string.Empty;
             int firstOctet = pdu[position++];
 
             if ((firstOctet & 0x03) == 0x02)
