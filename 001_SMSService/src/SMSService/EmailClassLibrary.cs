@@ -77,16 +77,15 @@ namespace SMSService
         /// </summary>
         public bool SendEmail(string from, string to, string subject, string body)
         {
-            MimeMessage message = new MimeMessage();
-            message.From.Add(MailboxAddress.Parse(from));
-            message.To.Add(MailboxAddress.Parse(to));
-            message.Subject = subject;
-            message.Body = new TextPart("plain") { Text = body };
-
             using (SmtpClient client = new SmtpClient())
             {
                 try
                 {
+                    MimeMessage message = new MimeMessage();
+                    message.From.Add(MailboxAddress.Parse(from));
+                    message.To.Add(MailboxAddress.Parse(to));
+                    message.Subject = subject;
+                    message.Body = new TextPart("plain") { Text = body };
                     client.Connect(_smtpServerAddress, _smtpServerPort, _smtpServerUseSSL ? SecureSocketOptions.Auto : SecureSocketOptions.None);
                     if (client.Capabilities.HasFlag(SmtpCapabilities.Authentication))
                     {
