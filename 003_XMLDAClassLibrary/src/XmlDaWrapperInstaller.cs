@@ -26,6 +26,7 @@ namespace XMLDAClassLibrary
             // Created before the try, so a bad target directory throws out of Commit uncaught
             // instead of being logged.
             StreamWriter sw = new StreamWriter(Path.Combine(targetDir, "XMLDAWrapper_install.txt"));
+            ServerManager sm = null;
             try
             {
                 string selectedSite = targetSite.Replace("/LM/W3SVC/", string.Empty);
@@ -37,7 +38,7 @@ namespace XMLDAClassLibrary
                 sw.WriteLine(string.Format("Selected application pool name: {0}", targetAppPool));
                 sw.WriteLine("--------------------------------------------------------" + sw.NewLine);
 
-                ServerManager sm = new ServerManager();
+                sm = new ServerManager();
                 bool applicationPoolFound = false;
 
                 foreach (ApplicationPool apItem in sm.ApplicationPools)
@@ -82,7 +83,7 @@ namespace XMLDAClassLibrary
                 sw.WriteLine("Selected site name: {0}", siteName);
 
                 // If no site id matched, siteName stays empty and this lookup fails, so the pool
-                // is created but never assigned.
+                // is created but never assigned, and Commit fails.
                 Site site = sm.Sites[siteName];
                 Application app = site.Applications[targetVdir];
                 app.ApplicationPoolName = applicationPoolName;
@@ -94,9 +95,16 @@ namespace XMLDAClassLibrary
             catch (Exception ex)
             {
                 sw.WriteLine(string.Format("Error: {0}!", ex.Message));
+                throw;
             }
-
-            sw.Close();           
+            finally
+            {
+                if (sm != null)
+                {
+                    sm.Dispose();
+                }
+                sw.Close();
+            }
         }
 
         /// <summary>

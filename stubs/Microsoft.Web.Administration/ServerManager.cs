@@ -11,7 +11,7 @@ using System.Xml.Linq;
 
 namespace Microsoft.Web.Administration
 {
-    public sealed class ServerManager
+    public sealed class ServerManager : IDisposable
     {
         private readonly string path;
         private readonly XDocument document;
@@ -32,6 +32,12 @@ namespace Microsoft.Web.Administration
         public void CommitChanges()
         {
             document.Save(path);
+        }
+
+        // The file is read whole when the manager is made and written by CommitChanges: no handle
+        // stays open.
+        public void Dispose()
+        {
         }
     }
 

@@ -34,7 +34,7 @@ namespace SMSGateway.Tests
         }
 
         [Fact]
-        public void SetupInstall_WritesSettingsConfigsAndAdministrator_UninstallRemovesThem()
+        public void SetupInstall_WritesSettingsConfigsAndAdministrator_UninstallRemovesThemEvenWithAFolderMissing()
         {
             string library = Path.Combine(TestHost.BinFolder, "SetupInstallClassLibrary.dll");
             Host("install", library, "/targetdir=" + target, "/lan=2", "/adminName=Jana", "/adminSurname=Nová", "/adminEmail=jana@example.org");
@@ -63,10 +63,20 @@ namespace SMSGateway.Tests
                 Assert.Equal("Jana|Nová|jana@example.org", command.ExecuteScalar());
             }
 
+            Directory.Delete(target + "SMS Service/Log");
             Host("uninstall", library, "/targetdir=" + target);
             Assert.False(Directory.Exists(target + "Database"));
             Assert.False(Directory.Exists(target + "SMS Service/Log") || Directory.Exists(target + "SMS Configurator/Log"));
             Assert.False(File.Exists(target + "SAEAUTSMSService.ini"));
+
+            // The ini file is gone: it has no sections, and no values in a section.
+            Type iniFile = typeof(SetupInstallClassLibrary.SetupInstaller).Assembly.GetType("SMSConfigurator.IniFile");
+            object settingsFile = Activator.CreateInstance(iniFile, target + "SAEAUTSMSService.ini");
+            object[] sections = { null }, values = { "DATABASE", null };
+            iniFile.GetMethod("ReadSections").Invoke(settingsFile, sections);
+            iniFile.GetMethod("ReadValues").Invoke(settingsFile, values);
+            Assert.Empty((Array)sections[0]);
+            Assert.Empty((Array)values[1]);
         }
 
         private const string applicationHost =
@@ -76,7 +86,7 @@ namespace SMSGateway.Tests
             "<application path=\"/XmlDa\" applicationPool=\"DefaultAppPool\" /></site></sites></system.applicationHost></configuration>";
 
         [Fact]
-        public void XmlDaInstall_CreatesThenUpdatesThePool_AssignsIt_UnknownSiteLogsError_UninstallDeletesLog()
+        public void XmlDaInstall_CreatesThenUpdatesThePool_AssignsIt_UnknownSiteLogsErrorAndFails_UninstallDeletesLog()
         {
             string config = Path.Combine(target, "System32", "inetsrv", "config", "applicationHost.config");
             Directory.CreateDirectory(Path.GetDirectoryName(config));
@@ -93,7 +103,7 @@ namespace SMSGateway.Tests
             Assert.Contains(host.Element("sites").Elements(), s => (string)s.Attribute("id") == "3" && s.Elements().Any(a => (string)a.Attribute("path") == "/XmlDa" && (string)a.Attribute("applicationPool") == "XmlDaApplicationPool"));
 
             File.WriteAllText(config, applicationHost.Replace("<add name=\"DefaultAppPool\" />", "<add name=\"DefaultAppPool\" /><add name=\"XmlDaApplicationPool\" />"));
-            Host("install", library, "/targetsite=/LM/W3SVC/7", "/targetdir=" + target, "/targetvdir=XmlDa", "/targetAppPool=DefaultAppPool");
+            Assert.ThrowsAny<Exception>(() => InstallerHost.Program.Main(new[] { "install", library, "/targetsite=/LM/W3SVC/7", "/targetdir=" + target, "/targetvdir=XmlDa", "/targetAppPool=DefaultAppPool" }));
             string text = File.ReadAllText(log);
             Assert.Contains("Updated property for application pool: XmlDaApplicationPool", text);
             Assert.Contains("Error: ", text);

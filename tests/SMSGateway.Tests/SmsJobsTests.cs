@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SMSGateway.Tests
@@ -52,7 +53,7 @@ namespace SMSGateway.Tests
         {
             host.Scalar("INSERT INTO RecipientList (ID, usName, usPhoneNumber, usDeliveryMethod) VALUES (11, 'Ann', '+421 905 111 111', '1'), (12, 'Bob', '(0905) 222-222', '1'), (13, 'Cid', '', '1')");
             host.Scalar("INSERT INTO RecipientGroupRelations (groupID, recipientID) VALUES (5, 11), (5, 12), (5, 13), (6, 12)");
-            host.Scalar("INSERT INTO GroupSMSList (ID, egTimestamp, egSMSText, recGroupID) VALUES (101, ?, 'Meeting at 9', 5), (102, ?, '6;Prefixed text', 99)", Stamp(0), Stamp(0));
+            host.Scalar("INSERT INTO GroupSMSList (ID, egTimestamp, egSMSText, recGroupID) VALUES (100, ?, 'See you; bye', 6), (101, ?, 'Meeting at 9', 5), (102, ?, '6;Prefixed text', 99)", Stamp(0), Stamp(0), Stamp(0));
 
             host.Modem.SendGroup();
 
@@ -60,7 +61,8 @@ namespace SMSGateway.Tests
             Assert.Equal(SentReference("0905222222", "Meeting at 9"), host.Scalar("SELECT smsMsgRef FROM GroupSMSStates WHERE recordID = 101 AND usPhoneNumber = '0905) 222-222' AND smsState = 0"));
             Assert.Equal("-1", host.Scalar("SELECT smsMsgRef FROM GroupSMSStates WHERE recordID = 101 AND usPhoneNumber = '' AND smsState = 1"));
             Assert.Equal(SentReference("0905222222", "Prefixed text"), host.Scalar("SELECT smsMsgRef FROM GroupSMSStates WHERE recordID = 102 AND smsState = 0"));
-            Assert.Equal(2L, host.Scalar("SELECT COUNT(*) FROM GroupSMSList WHERE ID IN (101, 102) AND smsSent = 1"));
+            Assert.Equal(SentReference("0905222222", "See you; bye"), host.Scalar("SELECT smsMsgRef FROM GroupSMSStates WHERE recordID = 100 AND smsState = 0"));
+            Assert.Equal(3L, host.Scalar("SELECT COUNT(*) FROM GroupSMSList WHERE ID IN (100, 101, 102) AND smsSent = 1"));
         }
 
         [Fact]
@@ -75,17 +77,53 @@ namespace SMSGateway.Tests
         }
 
         [Fact]
-        public void ReceiveSMS_StoresEachIncomingMessage_AndDeletesItFromTheModem()
+        public void StopBeforeTheClaimedMessagesAreSent_LeavesThemForTheNextStart()
         {
+            host.Scalar("INSERT INTO RecipientList (ID, usName, usPhoneNumber, usDeliveryMethod) VALUES (14, 'Ida', '+421905888888', '1')");
+            host.Scalar("INSERT INTO RecipientGroupRelations (groupID, recipientID) VALUES (7, 14)");
+            host.Scalar("INSERT INTO GroupSMSList (ID, egTimestamp, egSMSText, recGroupID) VALUES (103, ?, 'Group after restart', 7)", Stamp(0));
+            host.Scalar("INSERT INTO SimpleSMSList (ID, usSenderPhone, usSMSText, usComputerName, usTimeStamp) VALUES (33, '+421905333555', 'Single after restart', 'DESK-1', ?)", Stamp(0));
+
+            host.Modem.StopSMSServer();
+            host.Modem.SendGroup();
+            host.Modem.SendCustom();
+            object claimed = host.Scalar("SELECT (SELECT smsSent FROM GroupSMSList WHERE ID = 103) + (SELECT smsSent FROM SimpleSMSList WHERE ID = 33)");
+
+            Assert.True(host.Start());
+            Assert.Equal(0L, claimed);
+            host.Modem.SendGroup();
+            host.Modem.SendCustom();
+            Assert.Single(host.Sent(), l => l.EndsWith("\t+421905888888\tGroup after restart"));
+            Assert.Single(host.Sent(), l => l.EndsWith("\t+421905333555\tSingle after restart"));
+        }
+
+        [Fact]
+        public void ReceiveSMS_StoresEachIncomingMessage_AndDeletesItFromTheModem_OnlyOnceStored()
+        {
+            host.Scalar("ALTER TABLE ReceivedSMSList RENAME TO ReceivedSMSListAway");
             System.IO.File.WriteAllText(System.IO.Path.Combine(host.Folder, "incoming.pdu"),
                 "0791249100210300040C9124915021436500006221100102030016C8329BFD0699E5EF36888E2E83DC65FAFD2D5F03\n" +
                 "00040A819050214365000862211001020300120044006F0062007200FD0020006400650148\n");
 
             host.Modem.ReadReceived();
+            Assert.True(host.Modem.HasStoredSMS());
+            host.Scalar("ALTER TABLE ReceivedSMSListAway RENAME TO ReceivedSMSList");
+            host.Modem.ReadReceived();
 
             Assert.Equal(1L, host.Scalar("SELECT COUNT(*) FROM ReceivedSMSList WHERE recSenderPhoneNumber = '+421905123456' AND recSendTimeStamp = '2026-12-01 10:20:30' AND recSMSText = 'Hello from the network'"));
             Assert.Equal(1L, host.Scalar("SELECT COUNT(*) FROM ReceivedSMSList WHERE recSenderPhoneNumber = '0905123456' AND recSMSText = ?", "Dobrý deň"));
             Assert.False(host.Modem.HasStoredSMS());
+        }
+
+        [Fact]
+        public void ReceiveSMS_AStoredMessageThatCannotBeRead_EndsThePass()
+        {
+            using (TestHost other = new TestHost())
+            {
+                Assert.True(other.Start());
+                System.IO.File.WriteAllText(System.IO.Path.Combine(other.Folder, "incoming.pdu"), "00\n");
+                Assert.True(Task.Run(() => other.Modem.ReadReceived()).Wait(30000));
+            }
         }
 
         [Fact]

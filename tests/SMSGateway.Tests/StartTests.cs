@@ -66,6 +66,15 @@ namespace SMSGateway.Tests
         }
 
         [Fact]
+        public void LanguageOtherThanSlovakOrEnglish_StartsWithTheInstalledCulture()
+        {
+            using (TestHost host = new TestHost())
+            {
+                Assert.True(host.Start("German"));
+            }
+        }
+
+        [Fact]
         public void StopBitsAndParityOfTheIni_ReachTheOpenPort()
         {
             using (TestHost host = new TestHost("StopBits=0", "StopBits=2", "Parity=0", "Parity=2"))

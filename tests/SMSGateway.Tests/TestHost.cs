@@ -96,17 +96,17 @@ namespace SMSGateway.Tests
         /// <summary>
         /// Starts the service in this process; its log lines go to the log beside the exe.
         /// </summary>
-        public bool Start()
+        public bool Start(string language = "English")
         {
-            PointConfigAt(Path.Combine(BinFolder, "SAEAUTSMSService.exe.config"), Ini);
+            PointConfigAt(Path.Combine(BinFolder, "SAEAUTSMSService.exe.config"), Ini, language);
             Modem = new TestModem();
             return Modem.StartSMSServer();
         }
 
-        public static void PointConfigAt(string config, string ini)
+        public static void PointConfigAt(string config, string ini, string language = "English")
         {
             File.WriteAllText(config, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration><appSettings>" +
-                "<add key=\"ini file\" value=\"" + ini + "\" /><add key=\"Language\" value=\"English\" /></appSettings></configuration>\n");
+                "<add key=\"ini file\" value=\"" + ini + "\" /><add key=\"Language\" value=\"" + language + "\" /></appSettings></configuration>\n");
         }
 
         public static long LogMark()

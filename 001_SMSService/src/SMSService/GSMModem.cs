@@ -188,7 +188,7 @@ namespace SMSService
             if (config.AppSettings.Settings.Count > 0)
             {
                 // The setting value must be exactly "Slovak" or "English". Any other value yields
-                // null from the table and resets the UI culture to the default. A missing
+                // null from the table and sets the installed UI culture instead. A missing
                 // "Language" key throws a NullReferenceException here, which escapes the
                 // constructor.
                 Hashtable htLanguage = null;
@@ -197,7 +197,7 @@ namespace SMSService
                 htLanguage.Add("English", new CultureInfo("en"));
 
                 string selectedLanguage = config.AppSettings.Settings["Language"].Value;
-                Thread.CurrentThread.CurrentUICulture = (CultureInfo)htLanguage[selectedLanguage];
+                Thread.CurrentThread.CurrentUICulture = (CultureInfo)htLanguage[selectedLanguage] ?? CultureInfo.InstalledUICulture;
             }
 
             modemSerialPort.ReadTimeout = 5000;
@@ -240,7 +240,7 @@ namespace SMSService
                     htLanguage.Add("English", new CultureInfo("en"));
 
                     string selectedLanguage = config.AppSettings.Settings["Language"].Value;
-                    Thread.CurrentThread.CurrentUICulture = (CultureInfo)htLanguage[selectedLanguage];
+                    Thread.CurrentThread.CurrentUICulture = (CultureInfo)htLanguage[selectedLanguage] ?? CultureInfo.InstalledUICulture;
                 } 
             }
             catch (System.Exception ex)
@@ -840,10 +840,9 @@ namespace SMSService
                 return false;
             }
 
-            // This test runs before the PIN2 test. "+CPIN: SIM PIN2" also contains "+CPIN: SIM
-            // PIN", so a PIN2 state sends the PIN1 code here. The PIN2 branch below is reached
-            // only when that reply holds neither OK nor ERROR.
-            if (rval.IndexOf("+CPIN: SIM PIN") > -1)
+            // "+CPIN: SIM PIN2" also contains "+CPIN: SIM PIN", so a PIN2 state is left to the
+            // PIN2 branch below.
+            if (rval.IndexOf("+CPIN: SIM PIN") > -1 && rval.IndexOf("+CPIN: SIM PIN2") == -1)
             {
                 string result = this.SendATCommandAndReceiveAnswer(GSMModemCommands.SetPINCode(this.PINCode), 3);
                 if (result.IndexOf("ERROR") > -1)
@@ -929,6 +928,7 @@ namespace SMSService
                         // current group has been fully sent.
                         if (!IsSMSServerRunning)
                         {
+                            ReleaseClaimedSMS("GroupSMSList", sms.Skip(Array.IndexOf(sms, gSMS)).Select(s => s.ID));
                             return true;
                         }
 
@@ -937,9 +937,14 @@ namespace SMSService
                         string timestamp = gSMS.timestamp;
 
                         GSMModem.RecipientData[] rData;
-                        // On a database error rData is null and the foreach throws. The outer
-                        // catch then skips the remaining group messages in this batch.
+                        // On a database error rData is null: the message goes back to the next
+                        // pass and the batch goes on.
                         GetRecipientsInGroup(groupID, out rData);
+                        if (rData == null)
+                        {
+                            ReleaseClaimedSMS("GroupSMSList", new int[] { gSMS.ID });
+                            continue;
+                        }
                         foreach (GSMModem.RecipientData rd in rData)
                         {
                             // Delivery method 3 falls into both this block and the e-mail block
@@ -1099,6 +1104,7 @@ namespace SMSService
                     {
                         if (!IsSMSServerRunning)
                         {
+                            ReleaseClaimedSMS("SimpleSMSList", sms.Skip(Array.IndexOf(sms, cSMS)).Select(s => s.ID));
                             return true;
                         }
 
@@ -1278,9 +1284,8 @@ namespace SMSService
                     }
 
                     int smsPosition = -1;
-                    // If GetSMSIndex keeps returning true with index -1 (an unparsable +CMGL), or
-                    // ReadSMS fails without deleting, this loop only ends when the server is
-                    // stopped.
+                    // A message that can't be read or stored stays on the modem and ends this
+                    // pass; the next pass tries it again.
                     if (GetSMSIndex(out smsPosition) == false)
                     {
                         break;
@@ -1304,14 +1309,21 @@ namespace SMSService
                             if (!WriteReceivedSMS(sms))
                             {
                                 LogFile.AddLog("GSMModem", "ReadAllReceivedSMS", SMSService.Properties.Resources.error_write_received_sms, LogEvents.error);
+                                break;
                             }
                         }
+                        DeleteSMS(smsPosition);
+                    }
+                    else
+                    {
+                        break;
                     }
                 }
 
                 catch (Exception ex)
                 {
                     LogFile.AddLog("GSMModem", "ReadAllReceivedSMS", String.Format(SMSService.Properties.Resources.log_msg_text_26, ex.Message), LogEvents.error);
+                    break;
                 }
             }
 
@@ -1369,8 +1381,8 @@ namespace SMSService
         /// <summary>
         /// Reads the message at a storage index. In PDU mode the header line is "+CMGR:
         /// &lt;stat&gt;,[&lt;alpha&gt;],&lt;length&gt;". The header fields are cut off up to the
-        /// first CR, and what is left after CR/LF and "OK" are removed is taken as the hex PDU. On
-        /// success the message is deleted from the modem.
+        /// first CR, and what is left after CR/LF and "OK" are removed is taken as the hex PDU. The
+        /// caller deletes the message from the modem once it is stored.
         /// </summary>
         protected bool ReadSMS(int smsPos, out ReceivedSMSStruct smsStruct)
         {
@@ -1460,9 +1472,6 @@ namespace SMSService
                         LogEvents.receiveSMS);
                 }
 
-                // The message is deleted as soon as it is decoded, before the caller writes it to
-                // the database. A failed database write therefore loses the message.
-                DeleteSMS(smsPos);
                 return true;
             }
 
@@ -1978,6 +1987,7 @@ namespace SMSService
                         break;
                     }
                 }
+                dataReader.Close();
                 if (!providerExists)
                 {
                     LogFile.AddLog("GSMModem", "createConnectionString", SMSService.Properties.Resources.error_no_installed_db_provider, LogEvents.error);
@@ -2095,9 +2105,8 @@ namespace SMSService
                             // egSMSText and recGroupID
                             string sms_text = DataReader.GetString(DataReader.GetOrdinal("egSMSText")).Trim();
                             int index = sms_text.IndexOf(";");
-                            if (index > -1)
+                            if (index > -1 && int.TryParse(sms_text.Substring(0, index), out sms[counter].groupID))
                             {
-                                sms[counter].groupID = Convert.ToInt32(sms_text.Substring(0, index));
                                 sms_text = sms_text.Remove(0, index + 1);
                             }
                             else
@@ -2271,7 +2280,10 @@ namespace SMSService
                 {
                     dbUpdateCommand.Transaction.Rollback();
                 }
-                dbUpdateCommand.Transaction.Commit();
+                else
+                {
+                    dbUpdateCommand.Transaction.Commit();
+                }
             }
 
             catch (OleDbException ex)
@@ -2295,6 +2307,35 @@ namespace SMSService
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Marks rows that were claimed by GetAllGroupSMS or GetCustomSMS but not sent as unsent
+        /// again, so that the next pass or start sends them.
+        /// </summary>
+        private void ReleaseClaimedSMS(string tableName, IEnumerable<int> IDs)
+        {
+            try
+            {
+                oleDbConnection.Open();
+                foreach (int ID in IDs)
+                {
+                    OleDbCommand dbUpdateCommand = oleDbConnection.CreateCommand();
+                    dbUpdateCommand.CommandText = String.Format("UPDATE {0} SET smsSent = 0 WHERE ID = ?", tableName);
+                    dbUpdateCommand.Parameters.AddWithValue("@ID", ID);
+                    dbUpdateCommand.ExecuteNonQuery();
+                }
+            }
+
+            catch (Exception ex)
+            {
+                LogFile.AddLog("GSMModem", "ReleaseClaimedSMS", String.Format(SMSService.Properties.Resources.internal_error_1, "Exception", ex.Message, ex.Source), LogEvents.error);
+            }
+
+            finally
+            {
+                oleDbConnection.Close();
+            }
         }
 
         /// <summary>
@@ -2413,7 +2454,10 @@ namespace SMSService
                 {
                     dbUpdateCommand.Transaction.Rollback();
                 }
-                dbUpdateCommand.Transaction.Commit();
+                else
+                {
+                    dbUpdateCommand.Transaction.Commit();
+                }
             }
 
             catch (OleDbException ex)
@@ -2474,7 +2518,10 @@ namespace SMSService
                 {
                     dbUpdateCommand.Transaction.Rollback();
                 }
-                dbUpdateCommand.Transaction.Commit();
+                else
+                {
+                    dbUpdateCommand.Transaction.Commit();
+                }
             }
 
             catch (OleDbException ex)
@@ -2518,22 +2565,28 @@ namespace SMSService
                 {
                     dbInsertCommand.Transaction.Rollback();
                 }
-                dbInsertCommand.Transaction.Commit();
+                else
+                {
+                    dbInsertCommand.Transaction.Commit();
+                }
             }
 
             catch (OleDbException ex)
             {
                 LogFile.AddLog("GSMModem", "WriteReceivedSMS", String.Format(SMSService.Properties.Resources.internal_error_1, "OleDbException", ex.Message, ex.ErrorCode), LogEvents.error);
+                return false;
             }
 
             catch (System.InvalidOperationException ex)
             {
                 LogFile.AddLog("GSMModem", "WriteReceivedSMS", String.Format(SMSService.Properties.Resources.internal_error_1, "InvalidOperationException", ex.Message, ex.Source), LogEvents.error);
+                return false;
             }
 
             catch (Exception ex)
             {
                 LogFile.AddLog("GSMModem", "WriteReceivedSMS", String.Format(SMSService.Properties.Resources.internal_error_1, "Exception", ex.Message, ex.Source), LogEvents.error);
+                return false;
             }
 
             finally
@@ -2906,7 +2959,10 @@ namespace SMSService
                     {
                         dbCommand.Transaction.Rollback();
                     }
-                    dbCommand.Transaction.Commit();
+                    else
+                    {
+                        dbCommand.Transaction.Commit();
+                    }
                 }
 
                 catch (SocketException ex)
@@ -2981,7 +3037,10 @@ namespace SMSService
                     {
                         dbCommand.Transaction.Rollback();
                     }
-                    dbCommand.Transaction.Commit();
+                    else
+                    {
+                        dbCommand.Transaction.Commit();
+                    }
                 }
 
                 catch (OleDbException ex)

@@ -138,6 +138,7 @@ namespace SMSService
             {
                 Debug.Print(ex.Message);
             }
+            eventLogSMSService.Dispose();
         }
 
     }

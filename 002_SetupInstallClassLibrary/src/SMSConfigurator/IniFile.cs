@@ -99,7 +99,7 @@ namespace SMSConfigurator
  {
   char[] c = {'\0'};
   // A null key asks for every key name in the section, not a value.
-  returnValues = getString(section, null, null).Split(c);
+  returnValues = getString(section, null, null)?.Split(c) ?? new string[0];
  }
 
  /// <summary>
@@ -109,7 +109,7 @@ namespace SMSConfigurator
  {
   char[] c = {'\0'};
   // A null section asks for every section name in the file.
-  sections = getString(null, null, null).Split(c);  
+  sections = getString(null, null, null)?.Split(c) ?? new string[0];  
  }
  
  /// <summary>
