@@ -191,8 +191,7 @@ namespace SMSService
                 // null from the table and sets the installed UI culture instead. A missing
                 // "Language" key throws a NullReferenceException here, which escapes the
                 // constructor.
-                Hashtable htLanguage = null;
-                htLanguage = new Hashtable();
+                Hashtable htLanguage = new Hashtable();
                 htLanguage.Add("Slovak", new CultureInfo("sk"));
                 htLanguage.Add("English", new CultureInfo("en"));
 
@@ -205,8 +204,6 @@ namespace SMSService
             // DTR and RTS are raised because many modems stay silent until the host asserts them.
             modemSerialPort.DtrEnable = true;
             modemSerialPort.RtsEnable = true;
-
-            CultureInfo threadCultureInfo = System.Threading.Thread.CurrentThread.CurrentUICulture;
         }
 
         public bool CloseMainThread
@@ -234,8 +231,7 @@ namespace SMSService
 
                 if (config.AppSettings.Settings.Count > 0)
                 {
-                    Hashtable htLanguage = null;
-                    htLanguage = new Hashtable();
+                    Hashtable htLanguage = new Hashtable();
                     htLanguage.Add("Slovak", new CultureInfo("sk"));
                     htLanguage.Add("English", new CultureInfo("en"));
 
@@ -751,22 +747,22 @@ namespace SMSService
             {
                 string modemDescription = string.Empty;
                 string s;
-                int srtIndex;
+                int okIndex;
 
                 // get modem manufacturer identification
                 s = SendATCommandAndReceiveAnswer(GSMModemCommands.ModemManufacturerIdentification());
-                if ((srtIndex = s.IndexOf("OK")) > -1)
+                if ((okIndex = s.IndexOf("OK")) > -1)
                 {
-                    s = s.Remove(srtIndex);
+                    s = s.Remove(okIndex);
                 }
                 s = s.Replace("\r", "");
                 s = s.Replace("\n", "");
 
                 // get modem model identification
                 modemDescription = SendATCommandAndReceiveAnswer(GSMModemCommands.ModemModelIdentification());
-                if ((srtIndex = modemDescription.IndexOf("OK")) > -1)
+                if ((okIndex = modemDescription.IndexOf("OK")) > -1)
                 {
-                    modemDescription = modemDescription.Remove(srtIndex);
+                    modemDescription = modemDescription.Remove(okIndex);
                 }
 
                 modemDescription = modemDescription.Replace("\r", "");
@@ -807,10 +803,10 @@ namespace SMSService
                     signalIntensity.TrimEnd(charsToTrim);
 
                     // convert string to value
-                    double dWord = Convert.ToDouble(signalIntensity);
-                    if (dWord >= 0 && dWord <= 32)
+                    double rssi = Convert.ToDouble(signalIntensity);
+                    if (rssi >= 0 && rssi <= 32)
                     {
-                        double percentage = (dWord / 32) * 100;
+                        double percentage = (rssi / 32) * 100;
                         return String.Format("{1} {0}%", percentage, SMSService.Properties.Resources.text_signal_intesity);
                     }
                 }
@@ -1089,7 +1085,6 @@ namespace SMSService
         }
 
 
-        //Used
         protected bool SendAllCustomSMS()
         {
             try
@@ -1271,7 +1266,6 @@ namespace SMSService
         }
 
 
-        //Used
         protected bool ReadAllReceivedSMS()
         {
             while (true)
@@ -1397,11 +1391,8 @@ namespace SMSService
 
                 // remove SMS sender phone number
                 startIndex = rval.IndexOf(",");
-                int length;
                 if (startIndex > -1)
                 {
-                    length = rval.Length;
-                    string senderPhoneNumber = rval.Substring(0, startIndex);
                     rval = rval.Remove(0, startIndex + 1);
                 }
 
@@ -1409,8 +1400,6 @@ namespace SMSService
                 startIndex = rval.IndexOf(",");
                 if (startIndex > -1)
                 {
-                    length = rval.Length;
-                    string timeStamp = rval.Substring(0, startIndex);
                     rval = rval.Remove(0, startIndex + 1);
                 }
 
@@ -1418,8 +1407,6 @@ namespace SMSService
                 startIndex = rval.IndexOf("\r");
                 if (startIndex > -1)
                 {
-                    length = rval.Length;
-                    string smsText = rval.Substring(0, startIndex);
                     rval = rval.Remove(0, startIndex + 1);
                 }
 
@@ -1584,7 +1571,6 @@ namespace SMSService
             return false;
         }
 
-        //Used
         private string SendATCommandAndReceiveAnswer(string ATCommand)
         {
             return SendATCommandAndReceiveAnswer(ATCommand, 0);
@@ -1761,7 +1747,6 @@ namespace SMSService
             return true;
          }
 
-        //Used
         public void ShowLastError(string errorString)
         {
             int startIndex = errorString.IndexOf("+CM");
@@ -1788,7 +1773,6 @@ namespace SMSService
             }
         }
 
-        //Used
         protected string GetCMSErrorDescription(int errorCode)
         {
             switch (errorCode)
@@ -2029,7 +2013,6 @@ namespace SMSService
             return connectionString;
         }
 
-        //Used
         private bool initDatabaseConnection()
         {
             LogFile.AddLog("GSMModem", "initDatabaseConnection", SMSService.Properties.Resources.log_msg_text_33, LogEvents.normal);

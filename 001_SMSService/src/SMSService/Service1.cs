@@ -121,7 +121,7 @@ namespace SMSService
         /// Static so GSMModem can report failures that happen before its own log file is available.
         /// Entries are written under the "Application" source and prefixed with "SMSService: ".
         /// </summary>
-        static public void WriteToEventLog(string entry, EventLogEntryType evenType)
+        static public void WriteToEventLog(string entry, EventLogEntryType eventType)
         {
             EventLog eventLogSMSService = new EventLog();
             entry = "SMSService: " + entry;
@@ -132,7 +132,7 @@ namespace SMSService
             try
             {
                 eventLogSMSService.Source = "Application";
-                eventLogSMSService.WriteEntry(entry, evenType);
+                eventLogSMSService.WriteEntry(entry, eventType);
             }
             catch (System.Exception ex)
             {
