@@ -81,7 +81,7 @@ namespace SMSGateway.Tests
         /// </summary>
         public string CopyService()
         {
-            string source = Path.Combine(RepoRoot, "001_SMSService", "src", "SMSService", "bin", Path.GetFileName(Path.GetDirectoryName(BinFolder)), "net48");
+            string source = Path.Combine(RepoRoot, "src", "SMSService", "bin", Path.GetFileName(Path.GetDirectoryName(BinFolder)), "net48");
             string target = Path.Combine(Folder, "SMS Service");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/Log/")))
             {
